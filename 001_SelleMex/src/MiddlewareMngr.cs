@@ -8,10 +8,6 @@ using System.Web.Script.Serialization;
 
 namespace SelleMex
 {
-    public delegate void OnMiddlewareStatusDelegate(MiddlewareStatus middlewareStatus);
-    public delegate void OnAtrStatusDelegate(AtrMode atrMode);
-    public delegate void OnEnrollmentModeStatusDelegate(OTEnrollmentMode enrollMode);
-
     /// <summary>
     /// Class to detect and manage the supported middlewares.
     /// </summary>

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using TaltaRen.Utilities;
+using TaltaRen;
 using NLog;
 
 namespace SelleMex
@@ -191,9 +191,8 @@ namespace SelleMex
         protected override int onValidateSCardPIN(string readerName, string pinNumber,
             ref int retryCount, string logFilePath = null)
         {
-            // Uses the same option value as the retry count query, but passes the PIN. The failure
-            // log prints retryCount as it stands after the call.
-            int _rc = ValidateSmartCardPIN(readerName, 1, pinNumber, ref retryCount, logFilePath);
+            // The failure log prints retryCount as it stands after the call.
+            int _rc = ValidateSmartCardPIN(readerName, (UInt32)SCardAPI.PIN_OPTIONS.ACTUAL_PIN, pinNumber, ref retryCount, logFilePath);
             if (_rc == 0)
             {
                 LogManager.GetCurrentClassLogger()?.Info($"Successfully validated Smart Card PIN. Retry Count = {retryCount}");

@@ -6,7 +6,6 @@ using System.Text;
 using NLog;
 
 using TaltaRen;
-using SelleMex.IO;
 using BravaRaAPI;
 
 namespace SelleMex

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BravaRaAPI;
+using TaltaRen;
 using NLog;
 
 namespace SelleMex

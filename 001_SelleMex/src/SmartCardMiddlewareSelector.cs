@@ -7,6 +7,7 @@ namespace SelleMex
     public enum SCardMiddleware
     {
         UNKNOWN = 0,
+        NONE = UNKNOWN,
         GEMALTO = 1,
         OBERTHUR,
         /// <summary>

@@ -38,7 +38,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_1024BIT,
+                            KeySizes = KeySizes.KeySize1024,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,
@@ -60,7 +60,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_1024BIT,
+                            KeySizes = KeySizes.KeySize1024,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,
@@ -82,7 +82,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_1024BIT,
+                            KeySizes = KeySizes.KeySize1024,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,
@@ -104,7 +104,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_1024BIT,
+                            KeySizes = KeySizes.KeySize1024,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,
@@ -127,7 +127,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_3072BIT,
+                            KeySizes = KeySizes.KeySize3072,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,
@@ -150,7 +150,7 @@ namespace SelleMex
                         CardFeatures = new SCardFeatures()
                         {
                             MaxCertificates = 4,
-                            KeySizes = KeySizes.KEYS_3072BIT,
+                            KeySizes = KeySizes.KeySize3072,
                         },
                         HasSerial = false,
                         SerialStart = 0x0,

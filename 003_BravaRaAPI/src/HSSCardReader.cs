@@ -304,7 +304,7 @@ namespace BravaRaAPI {
                                     SCardStateToString((SCardState)(int)readerState[0].dwEventState, ", "));
 
                         // EMPTY takes priority over every other flag in this event.
-                        if ((readerState[0].dwEventState & (uint)SCardState.SCARD_STATE_EMPTY) > 0) {
+                        if ((readerState[0].dwEventState & (uint)SCardState.EMPTY) > 0) {
                             // card removed
                             if (hCard != IntPtr.Zero) {
                                 if (OnRemoved != null) {
@@ -324,9 +324,9 @@ namespace BravaRaAPI {
                             LogManager.GetCurrentClassLogger()
                                 ?.Info("No Smartcard is present in reader '" + CardReaderName + "'");
                         }
-                        else if ((readerState[0].dwEventState & (uint)SCardState.SCARD_STATE_CHANGED) ==
-                                 (uint)SCardState.SCARD_STATE_CHANGED &&
-                                 (status & (uint)SCardState.SCARD_STATE_PRESENT) != (uint)SCardState.SCARD_STATE_PRESENT) {
+                        else if ((readerState[0].dwEventState & (uint)SCardState.CHANGED) ==
+                                 (uint)SCardState.CHANGED &&
+                                 (status & (uint)SCardState.PRESENT) != (uint)SCardState.PRESENT) {
                             // card inserted - stale events where the card was already present are ignored
 
                             if (_activeSCard != null) {
@@ -337,8 +337,8 @@ namespace BravaRaAPI {
                             // The non-zero hCard check stops a second connect over a card that is
                             // already connected.
                             if (hCard == IntPtr.Zero &&
-                                (readerState[0].dwEventState & (uint)SCardState.SCARD_STATE_PRESENT) ==
-                                (uint)SCardState.SCARD_STATE_PRESENT) {
+                                (readerState[0].dwEventState & (uint)SCardState.PRESENT) ==
+                                (uint)SCardState.PRESENT) {
 
                                 LogManager.GetCurrentClassLogger()
                                     ?.Info("Smartcard present in reader '" + CardReaderName + "'");

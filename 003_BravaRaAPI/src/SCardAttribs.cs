@@ -288,8 +288,8 @@ namespace BravaRaAPI
 					// Only the low 20 bits are tested as protocol flags; the top 12 bits are kept
 					// apart as RFU. A value with both T0 and T1 bits set makes both flags true.
 					_currentRFU = _curProtocolType & 0xFFF00000;
-					_currentProtocolTypeT0 = (((_curProtocolType & 0xFFFFF) & ((uint)SCardProtocol.SCARD_PROTOCOL_T0)) == ((uint)SCardProtocol.SCARD_PROTOCOL_T0));
-					_currentProtocolTypeT1 = (((_curProtocolType & 0xFFFFF) & ((uint)SCardProtocol.SCARD_PROTOCOL_T1)) == ((uint)SCardProtocol.SCARD_PROTOCOL_T1));
+					_currentProtocolTypeT0 = (((_curProtocolType & 0xFFFFF) & ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T0)) == ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T0));
+					_currentProtocolTypeT1 = (((_curProtocolType & 0xFFFFF) & ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T1)) == ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T1));
 
 					nRet = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_W, out _curWorkWaitTime);
 					if (nRet != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
@@ -349,8 +349,8 @@ namespace BravaRaAPI
 					// Splits the supported protocol mask the same way as the current protocol type
 					// above.
 					_supportedRFU = _supportedProtocolTypes & 0xFFF00000;
-					_supportedProtocolTypeT0 = (((_supportedProtocolTypes & 0xFFFFF) & ((uint)SCardProtocol.SCARD_PROTOCOL_T0)) == ((uint)SCardProtocol.SCARD_PROTOCOL_T0));
-					_supportedProtocolTypeT1 = (((_supportedProtocolTypes & 0xFFFFF) & ((uint)SCardProtocol.SCARD_PROTOCOL_T1)) == ((uint)SCardProtocol.SCARD_PROTOCOL_T1));
+					_supportedProtocolTypeT0 = (((_supportedProtocolTypes & 0xFFFFF) & ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T0)) == ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T0));
+					_supportedProtocolTypeT1 = (((_supportedProtocolTypes & 0xFFFFF) & ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T1)) == ((uint)SCardPrefferedProtocols.SCARD_PROTOCOL_T1));
 
 					nRet = GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_SERIAL_NO, out _vendorIFDSerialNo);
 					if (nRet != SCardFunctionReturnCodes.SCARD_S_SUCCESS)

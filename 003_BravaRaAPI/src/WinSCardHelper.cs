@@ -328,7 +328,7 @@ namespace BravaRaAPI
     }
 
     /// <summary>
-    /// The members are the bit lengths themselves: 1024, 2048 and 4096.
+    /// The members are the bit lengths themselves: 1024, 2048, 3072 and 4096.
     /// </summary>
     [Flags]
     public enum KeySizes : int
@@ -336,6 +336,7 @@ namespace BravaRaAPI
         Unknown = 0X00000000,
         KeySize1024 = 1024,
         KeySize2048 = 2048,
+        KeySize3072 = 3072,
         KeySize4096 = 4096
     }
 
