@@ -20,6 +20,10 @@ namespace SelleMex
             }
 
             DllContainer = dllContainer;
+
+            // Each accepted reader gets a SmartCardReader over this container; the caller hooks
+            // its card factory (SmartCardReader.OnCreateDLLSmartCard) when the reader is added.
+            OnCreateCardReader = (attribs) => new SmartCardReader(DllContainer, attribs);
         }
     }
 }

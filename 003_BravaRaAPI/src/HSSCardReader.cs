@@ -307,11 +307,13 @@ namespace BravaRaAPI {
                         if ((readerState[0].dwEventState & (uint)SCardState.EMPTY) > 0) {
                             // card removed
                             if (hCard != IntPtr.Zero) {
-                                if (OnRemoved != null) {
-                                    OnRemoved(_activeSCard, HSCardStatus.REMOVED);
+                                // A card dropped as invalid, or never built, has no object left.
+                                if (_activeSCard != null) {
+                                    if (OnRemoved != null) {
+                                        OnRemoved(_activeSCard, HSCardStatus.REMOVED);
+                                    }
                                     // The worker is stopped and joined only after the handlers
-                                    // have seen the card. If no handler is registered, the card
-                                    // object is kept while the handle is still disconnected.
+                                    // have seen the card.
                                     _activeSCard.StopWorkerThread();
                                     _activeSCard.WaitForWorkerStop();
                                     _activeSCard = null;
