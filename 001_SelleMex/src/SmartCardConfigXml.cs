@@ -743,8 +743,9 @@ namespace SelleMex
                 foreach (XmlNode node in defNodes)
                 {
                     string id = node.InnerText;
+                    rc = (int)CommonReturnCode.SUCCESS;
 
-                    switch (node.Attributes["ATRMode"].Value)
+                    switch (node.Attributes["ATRMode"]?.Value)
                     {
                         case "OBERTHUR":
                             mode = AtrMode.OBERTHUR;
@@ -757,8 +758,8 @@ namespace SelleMex
                             break;
                     }
 
-                    // After an invalid mode rc stays non-success unless a later node creates an
-                    // association, because only a success resets it.
+                    // A missing or invalid mode skips this node only; rc is reset for each node,
+                    // so it stays non-success only when the last node fails.
                     if (rc != (int)CommonReturnCode.SUCCESS)
                     {
                         continue;

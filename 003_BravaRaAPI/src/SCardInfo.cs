@@ -18,7 +18,8 @@ namespace BravaRaAPI
 			{
 				// An ATR that cannot be converted aborts construction: a card type without a
 				// binary ATR is rejected outright. The new exception keeps only the inner message.
-				ATRArray = ConversionUtilities.HexStringToByteArray(ATRString);
+				// HexStringToByteArray returns null rather than throwing, so null throws here.
+				ATRArray = ConversionUtilities.HexStringToByteArray(ATRString) ?? throw new Exception("Hex string is invalid");
 			}
 			catch (Exception e)
 			{
