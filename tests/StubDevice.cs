@@ -43,9 +43,12 @@ namespace Tests
             File.WriteAllText(tmp, text);
             if (File.Exists(Path.Combine(dir, name)))
             {
-                File.Delete(Path.Combine(dir, name));
+                File.Replace(tmp, Path.Combine(dir, name), null);
             }
-            File.Move(tmp, Path.Combine(dir, name));
+            else
+            {
+                File.Move(tmp, Path.Combine(dir, name));
+            }
         }
 
         public static void Delete(string reader, string name)
