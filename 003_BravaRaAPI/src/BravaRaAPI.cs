@@ -118,14 +118,13 @@ namespace BravaRaAPI
                         {
                             sbuild.AppendFormat("TA(2) = 0x{0:X02}", val.value);
                             sbuild.AppendFormat(" - Protocol to be used in spec mode: T= {0}", val.specProto);
-                            // The set or not-set table is chosen by a single bit, but both tables
-                            // are indexed with the whole protoChange value. A missing key throws,
-                            // the outer catch handles it, and the whole dump returns 2.
-                            if ((val.protoChange & 0x08) == 0x08) { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableSet[(HSPROTOMODE)val.protoChange]); }
-                            else{ sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableNotSet[(HSPROTOMODE)val.protoChange]); }
+                            // The set or not-set table is chosen by the protoChange bit for the
+                            // change capability, and by the protoDef bit for the parameters.
+                            if ((val.protoChange & 0x08) == 0x08) { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableSet[HSPROTOMODE.ProtocolChange]); }
+                            else{ sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableNotSet[HSPROTOMODE.ProtocolChange]); }
                             //***
-                            if ((val.protoChange & 0x01) == 0x01) { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableSet[(HSPROTOMODE)val.protoChange]); }
-                            else { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableNotSet[(HSPROTOMODE)val.protoChange]); }
+                            if ((val.protoDef & 0x01) == 0x01) { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableSet[HSPROTOMODE.ImplicitlyDefine]); }
+                            else { sbuild.AppendFormat(" - {0}", HSPROTOMODEString.TableNotSet[HSPROTOMODE.ImplicitlyDefine]); }
 
                             sbuild.Append("\n");
                         }
@@ -150,6 +149,7 @@ namespace BravaRaAPI
                                 sbuild.Append(" (dV)");
                             }
                             else { sbuild.Append(" is RFU"); }
+                            sbuild.Append("\n");
                         }
                     }
                 }
@@ -214,7 +214,7 @@ namespace BravaRaAPI
                     if (ATR.historicalBytesContent.category == 0x00)
                     {
                         sbuild.Append("(compact TLV data object)\n");
-                        for (int idx = 0; idx < ATR.historicalBytesContent.TLVEntries.Count; idx++)
+                        for (int idx = 0; idx < (ATR.historicalBytesContent.TLVEntries?.Count ?? 0); idx++)
                         {
                             DumpSCardInfo.DumpTlvObject(ATR.historicalBytesContent.TLVEntries[idx], DumpSCardInfoOptions.STRING, ref infoCont2);
                             sbuild.Append(infoCont2.dumpString);
@@ -223,7 +223,7 @@ namespace BravaRaAPI
                     }
                     else if (ATR.historicalBytesContent.category == 0x80)
                     {
-                        sbuild.Append("(compact TLV data object) ");
+                        sbuild.Append("(compact TLV data object)\n");
                         if (ATR.historicalBytesContent.TLVEntries != null)
                         {
                             for (int idx = 0; idx < ATR.historicalBytesContent.TLVEntries.Count; idx++)
@@ -338,7 +338,7 @@ namespace BravaRaAPI
                     if (attribs.MechCharacteristics >= 0)
                     {
                         uint attrVal = attribs.MechCharacteristics;
-                        sbuild.AppendFormat("Mechanical:           \n", HSSCardMechanismString.table[(HSSCardMechanism)attribs.MechCharacteristics]);
+                        sbuild.AppendFormat("Mechanical:           \n");
                         // A value of 0 means no special mechanical characteristics. Bits 0x04,
                         // 0x02 and 0x01 each add one line, so several lines can appear.
                         if (attrVal == 0x00000000) { sbuild.AppendFormat("                      {0}\n", HSSCardMechanismString.table[HSSCardMechanism.SCARD_M_NOSPECCHAR]); }
@@ -474,7 +474,7 @@ namespace BravaRaAPI
                             // For T=1, TB shows the BWI and CWI. For T=15, and only at index 3 or
                             // above, the whole byte is looked up against a fixed set of values,
                             // and any other value prints as RFU. For other T values, only the raw
-                            // byte is shown, with no newline.
+                            // byte is shown, on a line of its own.
                             if (val.T == 1)
                             {
                                 sbuild.AppendFormat(" - Block Waiting Integer: {0}\n             - Character Waiting Integer: {1}\n", val.BWI, val.CWI);                               
@@ -511,6 +511,7 @@ namespace BravaRaAPI
                                 }
                                 sbuild.Append("\n");
                             }
+                            else { sbuild.Append("\n"); }
                         }
                     }
                     if ((opts & DumpSCardInfoOptions.CONSOLE) == DumpSCardInfoOptions.CONSOLE)
@@ -561,6 +562,7 @@ namespace BravaRaAPI
                                 else { sbuild.Append(val.value == 0x00 ? "LRC" : "RFU"); }
                                 sbuild.Append("\n");                                
                             }
+                            else { sbuild.Append("\n"); }
                         }
                     }
                     if ((opts & DumpSCardInfoOptions.CONSOLE) == DumpSCardInfoOptions.CONSOLE)
@@ -658,14 +660,16 @@ namespace BravaRaAPI
                 {
                     sbuild.AppendFormat(" ({0})", HSTLVTAGString.Table[ent.tag]);
                     // The card service data comes from the first value byte. Bits 0x80 down to
-                    // 0x10 each add a line.
+                    // 0x10 each add a line, and the access services (extra1) end the entry; the
+                    // values that are not listed print as RFU.
                     sbuild.AppendFormat("        Card service data byte: {0}\n", ent.value[0]);
                     if ((ent.value[0] & 0x80) == 0x80) { sbuild.AppendFormat("            - Application selection by {0}\n", HSCardServiceValueString.table[HSCardServiceValue.FULLDFNAME]); }
                     if ((ent.value[0] & 0x40) == 0x40) { sbuild.AppendFormat("            - Application selection by {0}\n", HSCardServiceValueString.table[HSCardServiceValue.PARTDFNAME]); }
                     if ((ent.value[0] & 0x20) == 0x20) { sbuild.AppendFormat("            - {0}\n", HSCardServiceValueString.table[HSCardServiceValue.BERTLVEFDIR]); }
-                    if ((ent.value[0] & 0x10) == 0x10) { sbuild.AppendFormat("            - {0}\n", HSCardServiceValueString.table[HSCardServiceValue.BERTLVEFDIR]); }
-                    sbuild.Append("            - EF.DIR and EF.ATR access services : ");
+                    if ((ent.value[0] & 0x10) == 0x10) { sbuild.AppendFormat("            - {0}\n", HSCardServiceValueString.table[HSCardServiceValue.BERTLVEFATR]); }
+                    sbuild.AppendFormat("            - EF.DIR and EF.ATR access services : {0}\n", (ent.extra1 % 2 == 0 && ent.extra1 <= 4) ? HSCardServiceValueString.table[(HSCardServiceValue)ent.extra1] : "RFU");
                 }
+                else { sbuild.Append("\n"); }
 
                 if ((opts & DumpSCardInfoOptions.CONSOLE) == DumpSCardInfoOptions.CONSOLE)
                 {

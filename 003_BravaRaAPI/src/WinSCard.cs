@@ -813,7 +813,7 @@ namespace BravaRaAPI
                 0, 1, 2, 4, 8, 16, 32, 64, 12, 20, 0, 0, 0, 0, 0, 0 };
 
             double[] FMaxArray = new double[] {
-                4, 5, 6, 7, 12, 16, 20, 0, 0, 5, 7.5, 10, 15, 20, 0, 0 };
+                4, 5, 6, 8, 12, 16, 20, 0, 0, 5, 7.5, 10, 15, 20, 0, 0 };
 
             string[] TAi3String = new string[] {
                 "not supported", "state L", "state H", "no preference" };
@@ -1217,8 +1217,9 @@ namespace BravaRaAPI
                 if ((outATR.mask & SCardAtrMask.TCK) == SCardAtrMask.TCK)
                 {
                     // The checksum is computed only when a TCK byte was actually read, so it can
-                    // be compared with outATR.TCK.
-                    outATR.calculatedChecksum = SCardATRChecksum(ATR, ATRsz);
+                    // be compared with outATR.TCK. It ends at TCK (atrIndex is one past it), so
+                    // extra bytes after TCK are left out.
+                    outATR.calculatedChecksum = SCardATRChecksum(ATR, (uint)atrIndex);
                 }
             }
             catch (Exception exp)
@@ -1434,10 +1435,9 @@ namespace BravaRaAPI
                 {
                     tmpStr = null;
 
-                    // The category byte is included and the last historical byte is left out.
-                    // Non-printable bytes show as '.'. Example: 41 42 07 43 gives "AB." in quotes.
-                    // With a single byte, proprietaryFormat stays null.
-                    for (int tmpCnt = 0; tmpCnt < histBytesSz - 1; tmpCnt++)
+                    // The category byte is included, and so is the last historical byte.
+                    // Non-printable bytes show as '.'. Example: 41 42 07 43 gives "AB.C" in quotes.
+                    for (int tmpCnt = 0; tmpCnt < histBytesSz; tmpCnt++)
                     {
                         if (tmpCnt == 0)
                         {
@@ -1451,7 +1451,7 @@ namespace BravaRaAPI
                         {
                             tmpStr += ".";
                         }
-                        if (tmpCnt + 1 >= histBytesSz - 1)
+                        if (tmpCnt + 1 >= histBytesSz)
                         {
                             tmpStr += "\"";
                         }
@@ -1568,7 +1568,7 @@ namespace BravaRaAPI
             // The running value starts at byte 0, and the loop XORs byte 0 again, so TS cancels
             // out. The result is the XOR of bytes 1 through size−2, which leaves the final byte
             // out. Example: 3B 80 01 81 gives 0x80 ^ 0x01 = 0x81, the same as its last byte, the
-            // TCK.
+            // TCK. Bytes after TCK must therefore not be counted in cardATRsz.
             ckVal = (byte)cardATR[0];
 
             for (i = 0; i < (cardATRsz - 1); i++)
