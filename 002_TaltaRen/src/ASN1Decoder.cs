@@ -31,8 +31,8 @@ namespace TaltaRen
 		/// <returns></returns>
 		public static int convertASN1ToStringDump(Byte[] rawData, uint rawDataSz, ref string outString)
 		{
-			// Stays 0 on success, so a caller cannot tell a fully decoded dump from a partial one.
-			// Errors inside nested tags are logged but not passed back here.
+			// The outer tag's result is passed back, so a blob cut short (its outer length
+			// running past rawDataSz) gives an error. Errors inside nested tags are only logged.
 			int retValue = 0;
 			int offset = 0;
 			string outDumpString = "";
@@ -47,7 +47,7 @@ namespace TaltaRen
 				}
 
 				//Decode the ASN.1 tag:
-				ASN1ProcessTagToString(rawData, rawDataSz, ref offset, 0, ref outDumpString);
+				retValue = ASN1ProcessTagToString(rawData, rawDataSz, ref offset, 0, ref outDumpString);
 				// Assigned only after the walk returns, so outString is left unchanged if the
 				// check above fails.
 				outString = outDumpString;
@@ -75,15 +75,14 @@ namespace TaltaRen
 		static byte typeMask = 0x1F;   //0b0001 1111
 
 		/// <summary>
-		/// These values are the top two bits of the tag byte. Application (0x80) and Context (0x40)
-		/// are the reverse of the bit pattern they name in DER. The dispatch and dumpASN1Tag below
-		/// rely on these values as written.
+		/// These values are the top two bits of the tag byte. The dispatch and dumpASN1Tag below
+		/// rely on them.
 		/// </summary>
 		enum ASN1Class : int
 		{
 			Universal = 0,
-			Application = 0x80,
-			Context = 0x40,
+			Application = 0x40,
+			Context = 0x80,
 			Private = 0xC0,
 		}
 
@@ -142,7 +141,7 @@ namespace TaltaRen
 			int retValue = (int)Defines.ReturnCode.RETURN_CODE_SUCCESS;
 			try
 			{
-				byte tagLength = 0;
+				int tagLength = 0;
 				string indentSpaces = "";
 				string strValue = "";
 
@@ -150,8 +149,10 @@ namespace TaltaRen
 				byte type = peekASN1TagType(rawData, offset);
 
 				//If we found a Context-XXX tag, then we need to get the underlying tag type:
-				if ((rawData[offset] & ((byte)ASN1Class.Application | (byte)ASN1Encoding.Encoded)) == ((byte)ASN1Class.Application | (byte)ASN1Encoding.Encoded))
+				if ((rawData[offset] & (byte)ASN1Class.Private) == (byte)ASN1Class.Context)
 				{
+					// A primitive Context tag holds a value, not tags.
+					bool isPrimitive = ((rawData[offset] & (byte)ASN1Encoding.Encoded) == 0);
 					int subTagLen = 0;
 					int bytesRead = 0;
 					int prevOffset = 0;
@@ -170,6 +171,13 @@ namespace TaltaRen
 					if (retValue != (int)Defines.ReturnCode.RETURN_CODE_SUCCESS)
 					{
 						throw new Exception("ASN1 Tag Length is invalid. Error Code - " + retValue);
+					}
+					// The value of a primitive tag is shown as hex bytes.
+					if (isPrimitive == true)
+					{
+						strValue = strValue + indentSpaces + '\t' + BitConverter.ToString(rawData, offset, subTagLen).Replace("-", "") + "\n";
+						offset = offset + subTagLen;
+						bytesRead = subTagLen;
 					}
 					// The content must be fully made of whole child tags. If a child stops the
 					// offset from moving, bytesRead never grows and the loop does not end.
@@ -239,13 +247,15 @@ namespace TaltaRen
 							// The tag byte is read only to trigger an out-of-range exception at
 							// the end of the buffer.
 							_ = rawData[offset];
-							// Unknown tags are skipped using a single short-form length byte. A
-							// long-form length (0x81 and up) would be read as a byte count and
-							// shift offset out of alignment.
-							tagLength = rawData[++offset];
+							// Unknown tags are skipped over their content, whatever the form of
+							// their length.
+							retValue = ASN1DecodeLength(rawData, rawDataSz, ref offset, ref tagLength);
+							if (retValue != (int)Defines.ReturnCode.RETURN_CODE_SUCCESS)
+							{
+								throw new Exception("ASN1 Tag Length is invalid. Error Code - " + retValue);
+							}
 
 							//Skip the number of bytes:
-							offset = offset + 1;
 							offset = offset + tagLength;
 							break;
 					}
@@ -413,7 +423,7 @@ namespace TaltaRen
 				tempString = tempString + indentSpaces;
 				tempString = tempString + getTagTypeString(typeFlags);
 
-				//Note: only certain integer sizes are supported but that should okay:
+				//Note: only 1, 2 and 4 bytes are shown as numbers, other sizes as hex bytes:
 				if (tagLength == 1)
 				{
 					bigIntValue = (byte)rawData[offset];
@@ -437,9 +447,13 @@ namespace TaltaRen
 				}
 				else
 				{
-					throw new Exception("Integer size is larger that supported byte type.");
+					// Such as a 20-byte serial number or an RSA modulus.
+					tempString = tempString + " 0x" + BitConverter.ToString(rawData, offset, tagLength).Replace("-", "");
 				}
-				tempString = tempString + String.Format(" 0x{0:X} ({0} decimal)", bigIntValue);
+				if ((tagLength == 1) || (tagLength == 2) || (tagLength == 4))
+				{
+					tempString = tempString + String.Format(" 0x{0:X} ({0} decimal)", bigIntValue);
+				}
 				tempString = tempString + "\n";
 
 				//Advance the buffer pointer past the value:
@@ -714,19 +728,23 @@ namespace TaltaRen
 				asnString = asnString + indentSpaces;
 				asnString = asnString + getTagTypeString(typeFlags);
 
-				//Get the first octet which is special:
-				byte value1 = (byte)Math.Floor((decimal)((byte)rawData[offset] / 40));
-				byte value2 = (byte)((byte)rawData[offset] % 40);
-				offset = offset + 1;
+				//Get the first sub-identifier which is special (40 * X + Y, X at most 2, base-128 like the rest):
+				prevOffset = offset;
+				do
+				{
+					octetValue = (octetValue << 7) | (rawData[offset] & 0x7F);
+				} while ((rawData[offset++] & 0x80) > 0);
+				int value1 = Math.Min(octetValue / 40, 2);
+				int value2 = octetValue - (value1 * 40);
 				asnString = asnString + ' ';
 				oidString = value1 + "." + value2;
 
 				//Get the rest of the octets (represented with WORD values):
-				typeLen = 0;
+				typeLen = offset - prevOffset;
 				prevOffset = offset;
-				// This loop is the only thing that moves offset past the OID content. No step adds
+				// The two loops are the only thing that move offset past the OID content. No step adds
 				// tagLength afterwards.
-				while (typeLen < (tagLength - 1))
+				while (typeLen < tagLength)
 				{
 					octetValue = 0;
 

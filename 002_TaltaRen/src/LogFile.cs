@@ -173,8 +173,9 @@ namespace TaltaRen
                 try
                 {
                     // The previous log is copied to logFile + ".last", overwriting any earlier
-                    // copy, so "app.log" becomes "app.log.last". A failed copy is only printed,
-                    // and initialization continues.
+                    // copy, so "app.log" becomes "app.log.last", and then removed so that the new
+                    // session starts an empty file. A failed copy is only printed, and
+                    // initialization continues.
                     if (storeLast == true)
                     {
                         try
@@ -182,6 +183,7 @@ namespace TaltaRen
                             if (File.Exists(logFile) == true)
                             {
                                 File.Copy(logFile, logFile + ".last", true);
+                                File.Delete(logFile);
                             }
                         }
                         catch (Exception e)
@@ -197,7 +199,7 @@ namespace TaltaRen
                     _fileTarget.Layout = layoutNoFunc;
 
                     //Rules for mapping loggers to target (use "*" for any and a "," to seperate target values)
-                    _logConfig.AddRule(LogLevel.Info, LogLevel.Fatal, _fileTarget, "*");
+                    _logConfig.AddRule(LogLevel.Debug, LogLevel.Fatal, _fileTarget, "*");
                     
                     // Apply config           
                     LogManager.Configuration = _logConfig;
@@ -494,8 +496,7 @@ namespace TaltaRen
         }
 
         /// <summary>
-        /// Same pattern as LogInfoEntry. Because of the Info-to-Fatal rule, only the console echo
-        /// is visible.
+        /// Same pattern as LogInfoEntry, at Debug level.
         /// </summary>
         public static int LogDebugEntry(string function, string entry)
         {
@@ -553,8 +554,7 @@ namespace TaltaRen
         }
 
         /// <summary>
-        /// Routes through LogDebug, not LogConsole, so output depends on the DEBUG and CONSOLE
-        /// flags.
+        /// Routes through LogConsole, so the entry reaches the console whatever the flags.
         /// </summary>
         public static int LogConsoleEntry(string function, string entry)
         {
@@ -564,7 +564,7 @@ namespace TaltaRen
             {
                 if ((LogFile._logObj != null) && (LogFile._isInitd == true))
                 {
-                    retVal = LogFile._logObj.LogDebug(function, entry);
+                    retVal = LogFile._logObj.LogConsole(function, entry);
                 }
                 else
                 {
