@@ -35,31 +35,6 @@ namespace Tests
             return sc;
         }
 
-        // DER TLV (lengths below 64 KB).
-        static byte[] Der(byte tag, params byte[][] parts)
-        {
-            byte[] body = parts.SelectMany(p => p).ToArray();
-            byte[] len = (body.Length < 128) ? new[] { (byte)body.Length } : (body.Length < 256) ? new byte[] { 0x81, (byte)body.Length }
-                : new byte[] { 0x82, (byte)(body.Length >> 8), (byte)body.Length };
-            return new[] { tag }.Concat(len).Concat(body).ToArray();
-        }
-
-        // A self-signed X.509 certificate for CN=<cn> (Mono has no CertificateRequest).
-        static byte[] SelfSigned(string cn)
-        {
-            using (var rsa = new RSACryptoServiceProvider(1024))
-            {
-                RSAParameters k = rsa.ExportParameters(false);
-                byte[] sha256Rsa = Der(0x30, new byte[] { 6, 9, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 1, 1, 11, 5, 0 });
-                byte[] name = Der(0x30, Der(0x31, Der(0x30, new byte[] { 6, 3, 0x55, 4, 3 }, Der(0x0C, Encoding.UTF8.GetBytes(cn)))));
-                byte[] time = Der(0x17, Encoding.ASCII.GetBytes("250101000000Z"));
-                byte[] key = Der(0x30, Der(0x30, new byte[] { 6, 9, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 1, 1, 1, 5, 0 }),
-                    Der(0x03, new byte[] { 0 }, Der(0x30, Der(0x02, new byte[] { 0 }, k.Modulus), Der(0x02, k.Exponent))));
-                byte[] tbs = Der(0x30, new byte[] { 0xA0, 3, 2, 1, 2, 2, 1, 1 }, sha256Rsa, name, Der(0x30, time, time), name, key);
-                return Der(0x30, tbs, sha256Rsa, Der(0x03, new byte[] { 0 }, rsa.SignData(tbs, "SHA256")));
-            }
-        }
-
         [Fact]
         public void LibraryLoadsAndRegistersItsApplet()
         {
@@ -107,7 +82,7 @@ namespace Tests
             Assert.Equal(new[] { "c1", "c2" }, sc.GetAppletKeyContainers(Gem).ConvertAll(k => k.ContainerName).ToArray());
             Assert.Equal(2, sc.TotalNumberOfContainers);
 
-            byte[] cert = SelfSigned("Card Holder");
+            byte[] cert = TaltaRenTests.Cert;
             byte[] b64 = Encoding.ASCII.GetBytes(Convert.ToBase64String(cert));
             Assert.Equal(0, sc.ImportCertificate(Gem, "c1", "1234", "cert", b64, (uint)b64.Length, "X509"));
             byte[] raw = null;
@@ -115,7 +90,7 @@ namespace Tests
             string subject = null;
             Assert.Equal(0, sc.GetCertificateByKeyContainer(Gem, "c1", "1234", ref raw, ref rawSz, ref subject));
             Assert.Equal(cert, raw.Take((int)rawSz).ToArray());
-            Assert.Equal("CN=Card Holder", subject);
+            Assert.Equal("CN=Test Leaf", subject);
 
             Assert.Equal(0, sc.DeleteKeyContainer(Gem, "c1", "1234"));
             Assert.Equal(1, sc.GetAppletKeyContainerCount(Gem));

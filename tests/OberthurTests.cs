@@ -73,21 +73,6 @@ namespace Tests
             }
         }
 
-        /// <summary>
-        /// Mono has no CertificateRequest; its Mono.Security builds the self-signed certificate.
-        /// </summary>
-        static byte[] SelfSigned(string subject)
-        {
-            using (var rsa = RSA.Create())
-            {
-                dynamic b = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756"), (byte)3);
-                b.SerialNumber = new byte[] { 1 };
-                b.IssuerName = b.SubjectName = subject;
-                b.SubjectPublicKey = rsa;
-                return b.Sign(rsa);
-            }
-        }
-
         [Fact]
         public void SupportedDllsLoadBothLibrariesWithTheirApplets()
         {
@@ -233,12 +218,12 @@ namespace Tests
                 Assert.True(Directory.Exists(Path.Combine(StubDevice.Reader(reader), "containers.agile", "c1")));
                 Assert.Equal("0:c1,c2", containers());
 
-                byte[] der = SelfSigned("CN=Card Holder");
+                byte[] der = TaltaRenTests.Cert;
                 byte[] text = Encoding.ASCII.GetBytes(Convert.ToBase64String(der));
                 Assert.Equal(0, card.ImportCertificate(agile, "c1", pin, "holder", text, (uint)text.Length, "CRYPT_USER"));
                 Assert.Equal(0, card.GetCertificateByKeyContainer(agile, "c1", pin, ref raw, ref rawSz, ref subject));
                 Assert.Equal(der, raw.Take((int)rawSz));
-                Assert.Contains("Card Holder", subject);
+                Assert.Equal("CN=Test Leaf", subject);
 
                 Assert.Equal(0, card.DeleteKeyContainer(agile, "c1", pin));
                 Assert.Equal("0:c2", containers());
