@@ -446,25 +446,40 @@ int cf_read_atr(const char *reader, uint8_t *atr, size_t atrsz, size_t *atrlen)
     return CF_OK;
 }
 
-int cf_read_atr_text(const char *reader, char *out, size_t outsz)
+int cf_read_atr_text(const char *reader, uint8_t *out, int32_t *outSz)
 {
     uint8_t atr[64];
+    char text[200];
     size_t n;
     size_t i;
-    int rc = cf_read_atr(reader, atr, sizeof atr, &n);
+    size_t len;
+    int rc;
 
+    if (out == NULL || outSz == NULL)
+    {
+        return CF_E_ARG;
+    }
+    rc = cf_read_atr(reader, atr, sizeof atr, &n);
     if (rc != CF_OK)
     {
         return rc;
     }
-    if (n * 3 > outsz)
-    {
-        return CF_E_BUFFER;
-    }
     for (i = 0; i < n; i++)
     {
-        snprintf(out + i * 3, 4, i + 1 < n ? "%02X " : "%02X", atr[i]);
+        snprintf(text + i * 3, 4, i + 1 < n ? "%02X " : "%02X", atr[i]);
     }
+    len = strlen(text);
+    if (*outSz < 0 || len > (size_t)*outSz)
+    {
+        *outSz = (int32_t)len;
+        return CF_E_BUFFER;
+    }
+    memcpy(out, text, len);
+    if (len < (size_t)*outSz)
+    {
+        out[len] = 0;
+    }
+    *outSz = (int32_t)len;
     return CF_OK;
 }
 

@@ -70,8 +70,10 @@ int cf_write_file(const char *path, const void *data, size_t len, int mode);
  * CF_E_NODEV, CF_E_ARG, CF_E_DATA (odd digits, non-hex, empty, > 33 bytes). */
 int cf_read_atr(const char *reader, uint8_t *atr, size_t atrsz, size_t *atrlen);
 
-/* The ATR as "3B 7D 94 ..." (upper case, single spaces), the form SCardAttribs.ATRString uses. */
-int cf_read_atr_text(const char *reader, char *out, size_t outsz);
+/* The ATR as "3B 7D 94 ..." (upper case, single spaces), the form SCardAttribs.ATRString uses,
+ * into the caller's buffer: *outSz in the capacity, out the length without a NUL (CF_E_BUFFER
+ * with the needed length when too small). */
+int cf_read_atr_text(const char *reader, uint8_t *out, int32_t *outSz);
 
 /* The serial number text (trimmed). CF_E_DATA when the card has no serial file or it is empty. */
 int cf_read_serial(const char *reader, char *out, size_t outsz);

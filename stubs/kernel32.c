@@ -1,23 +1,20 @@
 /*
  * kernel32.c - stand-in for the kernel32.dll functions LoadLibrary, GetProcAddress and
- * FreeLibrary (with GetLastError/SetLastError), used by TaltaRen's Utilities.loadLibrary /
+ * FreeLibrary, used by TaltaRen's Utilities.loadLibrary /
  * freeLibrary / mapDLLFuncPtrToDelegate, mapped onto dlopen / dlsym / dlclose.
  * Built as bin/libkernel32stub.so; an assembly config beside TaltaRen.dll maps kernel32.dll to
  * it (<dllmap dll="kernel32.dll" target="libkernel32stub.so" os="!windows"/>).
  *
- *   void*    LoadLibraryA(const char* name)    also exported as LoadLibrary
- *   void*    LoadLibraryW(const char16_t* name) UTF-16 name (CharSet.Unicode declarations)
+ *   void*    LoadLibrary(const char* name)
  *   void*    GetProcAddress(void* module, const char* name)
  *   int32_t  FreeLibrary(void* module)          BOOL: nonzero on success
- *   uint32_t GetLastError(void)
- *   void     SetLastError(uint32_t code)
  *
  * dlopen(name, RTLD_NOW | RTLD_LOCAL): a bare name is searched along LD_LIBRARY_PATH (and the
  * system paths); as Windows does, a name without an extension is tried again with ".dll".
- * Failures set the calling thread's last error, Windows codes: 126 ERROR_MOD_NOT_FOUND (load),
+ * Failures store a Windows error code in errno, which is what Mono's Marshal.GetLastWin32Error
+ * reads for a [DllImport(SetLastError = true)] call on Linux: 126 ERROR_MOD_NOT_FOUND (load),
  * 127 ERROR_PROC_NOT_FOUND (lookup), 6 ERROR_INVALID_HANDLE (NULL module), 87
- * ERROR_INVALID_PARAMETER (NULL name). The same code is stored in errno, which is what Mono's
- * Marshal.GetLastWin32Error reads for a [DllImport(SetLastError = true)] call on Linux.
+ * ERROR_INVALID_PARAMETER (NULL name).
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -33,11 +30,8 @@
 #define ERROR_MOD_NOT_FOUND      126u
 #define ERROR_PROC_NOT_FOUND     127u
 
-static __thread uint32_t lastError;
-
 static void set_error(uint32_t code)
 {
-    lastError = code;
     errno = (int)code;
 }
 
@@ -74,85 +68,9 @@ static void *open_library(const char *name)
     return h;
 }
 
-/* A UTF-16LE name (ASCII range kept, others replaced by '?') as a malloc'd narrow string. */
-static char *narrow(const uint16_t *w)
-{
-    size_t n = 0;
-    size_t i;
-    char *s;
-
-    while (w[n] != 0)
-    {
-        n++;
-    }
-    s = malloc(n + 1);
-    if (s == NULL)
-    {
-        return NULL;
-    }
-    for (i = 0; i < n; i++)
-    {
-        s[i] = (w[i] < 0x80) ? (char)w[i] : '?';
-    }
-    s[n] = '\0';
-    return s;
-}
-
-/* Looks like a UTF-16LE string handed to the ANSI entry point (Mono binds an entry point by its
- * plain name first, whatever the declared CharSet): "a\0b\0...". */
-static int looks_wide(const char *name)
-{
-    return name != NULL && name[0] != '\0' && name[1] == '\0' && name[2] != '\0' &&
-           name[3] == '\0';
-}
-
-static void *load_ansi(const char *name)
-{
-    if (looks_wide(name))
-    {
-        char *s = narrow((const uint16_t *)(const void *)name);
-        void *h;
-        if (s == NULL)
-        {
-            set_error(ERROR_MOD_NOT_FOUND);
-            return NULL;
-        }
-        h = open_library(s);
-        free(s);
-        return h;
-    }
-    return open_library(name);
-}
-
-EXPORT void *LoadLibraryA(const char *name)
-{
-    return load_ansi(name);
-}
-
 EXPORT void *LoadLibrary(const char *name)
 {
-    return load_ansi(name);
-}
-
-EXPORT void *LoadLibraryW(const uint16_t *name)
-{
-    char *s;
-    void *h;
-
-    if (name == NULL)
-    {
-        set_error(ERROR_INVALID_PARAMETER);
-        return NULL;
-    }
-    s = narrow(name);
-    if (s == NULL)
-    {
-        set_error(ERROR_MOD_NOT_FOUND);
-        return NULL;
-    }
-    h = open_library(s);
-    free(s);
-    return h;
+    return open_library(name);
 }
 
 EXPORT void *GetProcAddress(void *module, const char *name)
@@ -192,14 +110,4 @@ EXPORT int32_t FreeLibrary(void *module)
         return 0;
     }
     return 1;
-}
-
-EXPORT uint32_t GetLastError(void)
-{
-    return lastError;
-}
-
-EXPORT void SetLastError(uint32_t code)
-{
-    lastError = code;
 }

@@ -355,34 +355,8 @@ EXPORT int32_t OTJSONMiddlewareDetection(uint8_t *json, int32_t *jsonSz)
  * Encoding.ASCII.GetString(buf, 0, size) into a string). */
 EXPORT int32_t GetSCardATR(const char *reader, uint8_t *atr, int32_t *atrSz, const char *log)
 {
-    char text[256];
-    size_t len;
-    int rc;
+    int rc = cf_read_atr_text(reader, atr, atrSz);
 
-    if (atr == NULL || atrSz == NULL)
-    {
-        rc = CF_E_ARG;
-        goto out;
-    }
-    rc = cf_read_atr_text(reader, text, sizeof text);
-    if (rc != CF_OK)
-    {
-        goto out;
-    }
-    len = strlen(text);
-    if (*atrSz < 0 || len > (size_t)*atrSz)
-    {
-        *atrSz = (int32_t)len;
-        rc = CF_E_BUFFER;
-        goto out;
-    }
-    memcpy(atr, text, len);
-    if (len < (size_t)*atrSz)
-    {
-        atr[len] = 0;
-    }
-    *atrSz = (int32_t)len;
-out:
     cf_log(log, LIB, "GetSCardATR(%s) = %d", nz(reader), rc);
     return rc;
 }
