@@ -53,6 +53,8 @@ namespace Tests
             SmartCard sc = Card("GemPin");
             string serial = null;
             int tries = 0;
+            var states = new System.Collections.Generic.List<CardReadWriteState>();
+            sc.OnCardReadWriteStatusChangedDelegate += (state, info) => states.Add(state);
             Assert.Equal(0, sc.GetSerialNumber(ref serial));
             Assert.Equal("GEM-GemPin", sc.SerialNumber);
             Assert.Equal(0, sc.GetPINRetryCount(ref tries));
@@ -63,6 +65,9 @@ namespace Tests
             Assert.Equal(2, tries);
             Assert.Equal(0, sc.ValidateSCardPIN("1234", ref tries));
             Assert.Equal(3, tries);
+            // Each DLL call is one read: active, then idle again.
+            Assert.Equal(10, states.Count);
+            Assert.Equal(new[] { CardReadWriteState.ActiveRead, CardReadWriteState.Inactive }, states.Take(2));
         }
 
         [Fact]
