@@ -67,7 +67,7 @@ namespace Tests
             Assert.Equal(3, tries);
             // Each DLL call is one read: active, then idle again.
             Assert.Equal(10, states.Count);
-            Assert.Equal(new[] { CardReadWriteState.ActiveRead, CardReadWriteState.Inactive }, states.Take(2));
+            Assert.Equal(new[] { CardReadWriteState.ActiveRead, CardReadWriteState.Inactive }, states.Take(2).ToArray());
         }
 
         [Fact]
