@@ -35,7 +35,8 @@ namespace Tests
             // Without a DLL every card operation refuses with -10.
             Assert.Equal(0, card.InitCard());
             Assert.False(card.hasSmartCardDLL);
-            Assert.Equal(-10, card.EnumerateKeyContainers(1));
+            int tries = 0;
+            Assert.Equal(-10, card.GetPINRetryCount(ref tries));
         }
     }
 }
