@@ -100,7 +100,8 @@ namespace Tests
                 "            - EF.DIR and EF.ATR access services : READ BINARY command",
                 "    Tag: CRDCAP, Len: 3",
                 "TCK   = 0x5D - correct checksum",
-                "Extra Bytes -" };
+                "Extra Bytes -",
+                "              " + "00".PadRight(48) + "." };
             HasLines(text, expected);
             Assert.Equal(text + Environment.NewLine, captured.ToString());
             string logText = File.ReadAllText(log);

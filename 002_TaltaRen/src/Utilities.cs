@@ -97,7 +97,7 @@ namespace TaltaRen
 
         /// <summary>
         /// Hex bytes in rows of 16, each followed by its printable ASCII text and a line end;
-        /// every row after the first starts with indent.
+        /// every row starts with indent.
         /// </summary>
         public static string DumpHexWithAscii(byte[] value, int length, string indent = "")
         {
@@ -108,7 +108,7 @@ namespace TaltaRen
             {
                 int count = Math.Min(16, length - row);
 
-                sbuild.Append((row == 0) ? "" : indent);
+                sbuild.Append(indent);
                 sbuild.Append(BitConverter.ToString(value, row, count).Replace("-", " ").PadRight(48));
                 for (int index = row; index < row + count; index++)
                 {
