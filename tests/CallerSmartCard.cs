@@ -19,6 +19,10 @@ namespace Tests
 
         protected override void OnStartWorkerThread()
         {
+            while (WorkerRunning)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
         }
     }
 }

@@ -15,15 +15,6 @@ namespace Tests
         public PlainReader(SCardAttribs a) : base(a) { }
     }
 
-    class PlainCard : SmartCard
-    {
-        public PlainCard(IntPtr h, HSSCardReader r, SCardAttribs a, List<AppletDetails> ap, SCardCppDll dll) : base(h, r, a, ap, dll) { }
-        protected override void OnStartWorkerThread()
-        {
-            while (WorkerRunning) Thread.Sleep(10);
-        }
-    }
-
     [Collection("Global")]
     public class ReaderTests
     {
@@ -70,7 +61,7 @@ namespace Tests
                 ((SmartCardReader)r).OnCreateDLLSmartCard = (h, rdr, a, applets, dll) =>
                 {
                     lock (log) log.Add("create " + (applets == null && dll == null));
-                    var card = new PlainCard(h, rdr, a, applets, dll);
+                    var card = new CallerSmartCard(h, rdr, a, applets, dll);
                     card.OnUpdatedAttributes += () => { lock (log) log.Add("attribs " + card.CardAttributes.VendorName); };
                     return card;
                 };
