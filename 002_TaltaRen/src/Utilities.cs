@@ -83,13 +83,10 @@ namespace TaltaRen
             StringBuilder sbuild = new StringBuilder();
 
             length = Math.Min(length, (value == null) ? 0 : value.Length);
-            for (int index = 0; index < length; index++)
+            for (int row = 0; row < length; row += 16)
             {
-                if ((index > 0) && ((index % 16) == 0))
-                {
-                    sbuild.Append("\n" + indent);
-                }
-                sbuild.AppendFormat((index % 16) == 0 ? "{0:X2}" : " {0:X2}", value[index]);
+                sbuild.Append((row == 0) ? "" : "\n" + indent);
+                sbuild.Append(BitConverter.ToString(value, row, Math.Min(16, length - row)).Replace("-", " "));
             }
 
             return sbuild.ToString();
