@@ -69,7 +69,6 @@ typedef uintptr_t SCARDHANDLE;
 #define SCARD_E_INSUFFICIENT_BUFFER     ((LONG)0x80100008)
 #define SCARD_E_UNKNOWN_READER          ((LONG)0x80100009)
 #define SCARD_E_TIMEOUT                 ((LONG)0x8010000A)
-#define SCARD_E_SHARING_VIOLATION       ((LONG)0x8010000B)
 #define SCARD_E_NO_SMARTCARD            ((LONG)0x8010000C)
 #define SCARD_E_PROTO_MISMATCH          ((LONG)0x8010000F)
 #define SCARD_E_INVALID_VALUE           ((LONG)0x80100011)
@@ -86,9 +85,7 @@ typedef uintptr_t SCARDHANDLE;
 #define SCARD_SCOPE_TERMINAL            1
 #define SCARD_SCOPE_SYSTEM              2
 
-#define SCARD_SHARE_EXCLUSIVE           1
 #define SCARD_SHARE_SHARED              2
-#define SCARD_SHARE_DIRECT              3
 
 #define SCARD_LEAVE_CARD                0
 #define SCARD_EJECT_CARD                3
@@ -114,7 +111,6 @@ typedef uintptr_t SCARDHANDLE;
 #define SCARD_READER_TYPE_USB           0x0020
 #define SCARD_READER_TYPE_UICC          0x0200
 
-static const char PNP_NOTIFICATION[] = "\\\\?PnP?\\Notification";
 
 /* Attribute identifiers (class << 16 | tag). */
 #define SCARD_ATTR_VENDOR_NAME              0x00010100
@@ -544,12 +540,10 @@ typedef struct
     uintptr_t id;
     uintptr_t ctx;
     char *reader;
-    int has_card;           /* connected to a card (not SHARE_DIRECT on an empty reader) */
     card_ident ident;
     BYTE atr[MAX_ATR_SIZE];
     size_t atr_len;
     DWORD protocol;
-    DWORD share;
 } card_entry;
 
 typedef struct
@@ -939,21 +933,11 @@ typedef struct
 } rs_result;
 
 /* Works out one reader-state entry against what the reader shows now. */
-static void evaluate_state(const char *root, const SCARD_READERSTATE_A *rs, size_t nreaders,
-                           rs_result *out)
+static void evaluate_state(const char *root, const SCARD_READERSTATE_A *rs, rs_result *out)
 {
     DWORD cur = rs->dwCurrentState;
 
     memset(out, 0, sizeof(*out));
-
-    if (strcmp(rs->szReader, PNP_NOTIFICATION) == 0)
-    {
-        /* The upper 16 bits carry the number of readers; a different number is the change. */
-        DWORD count = (DWORD)(nreaders & 0xFFFF);
-        out->changed = (cur == SCARD_STATE_UNAWARE) || ((cur >> 16) != count);
-        out->event = (count << 16) | (out->changed ? SCARD_STATE_CHANGED : 0);
-        return;
-    }
 
     reader_probe pr;
     probe_reader(root, rs->szReader, &pr);
@@ -1005,13 +989,10 @@ EXPORT LONG SCardGetStatusChange(SCARDCONTEXT hContext, DWORD dwTimeout,
     if (rgReaderStates == NULL)
         return SCARD_E_INVALID_PARAMETER;
 
-    int want_pnp = 0;
     for (DWORD i = 0; i < cReaders; i++)
     {
         if (rgReaderStates[i].szReader == NULL)
             return SCARD_E_INVALID_VALUE;
-        if (strcmp(rgReaderStates[i].szReader, PNP_NOTIFICATION) == 0)
-            want_pnp = 1;
     }
 
     trace("SCardGetStatusChange(timeout %u, %u reader(s), first '%s' current 0x%X)",
@@ -1026,18 +1007,10 @@ EXPORT LONG SCardGetStatusChange(SCARDCONTEXT hContext, DWORD dwTimeout,
         char root[4096];
         int have_root = stub_root(root, sizeof(root));
 
-        size_t nreaders = 0;
-        if (want_pnp)
-        {
-            char **names;
-            if (list_reader_dirs(&names, &nreaders) == 0)
-                free_names(names, nreaders);
-        }
-
         int any = 0;
         for (DWORD i = 0; i < cReaders; i++)
         {
-            evaluate_state(have_root ? root : NULL, &rgReaderStates[i], nreaders, &res[i]);
+            evaluate_state(have_root ? root : NULL, &rgReaderStates[i], &res[i]);
             any |= res[i].changed;
         }
 
@@ -1083,8 +1056,7 @@ EXPORT LONG SCardConnect(SCARDCONTEXT hContext, const char *szReader, DWORD dwSh
         return SCARD_E_INVALID_HANDLE;
     if (szReader == NULL || phCard == NULL || pdwActiveProtocol == NULL)
         return SCARD_E_INVALID_PARAMETER;
-    if (dwShareMode != SCARD_SHARE_SHARED && dwShareMode != SCARD_SHARE_EXCLUSIVE &&
-        dwShareMode != SCARD_SHARE_DIRECT)
+    if (dwShareMode != SCARD_SHARE_SHARED)
         return SCARD_E_INVALID_VALUE;
 
     char root[4096];
@@ -1111,10 +1083,10 @@ EXPORT LONG SCardConnect(SCARDCONTEXT hContext, const char *szReader, DWORD dwSh
             protocol = SCARD_PROTOCOL_T0;
         else if (dwPreferredProtocols & ai.offered & SCARD_PROTOCOL_T1)
             protocol = SCARD_PROTOCOL_T1;
-        else if (dwShareMode != SCARD_SHARE_DIRECT)
+        else
             return SCARD_E_PROTO_MISMATCH;
     }
-    else if (dwShareMode != SCARD_SHARE_DIRECT)
+    else
     {
         trace("SCardConnect('%s') -> no card", szReader);
         return SCARD_W_REMOVED_CARD;
@@ -1131,19 +1103,6 @@ EXPORT LONG SCardConnect(SCARDCONTEXT hContext, const char *szReader, DWORD dwSh
         free(dup);
         return SCARD_E_INVALID_HANDLE;
     }
-    /* Sharing is enforced between the handles of this process. */
-    for (size_t i = 0; i < g_ncards; i++)
-    {
-        if (strcmp(g_cards[i].reader, szReader) != 0 || g_cards[i].share == SCARD_SHARE_DIRECT ||
-            dwShareMode == SCARD_SHARE_DIRECT)
-            continue;
-        if (g_cards[i].share == SCARD_SHARE_EXCLUSIVE || dwShareMode == SCARD_SHARE_EXCLUSIVE)
-        {
-            pthread_mutex_unlock(&g_lock);
-            free(dup);
-            return SCARD_E_SHARING_VIOLATION;
-        }
-    }
     if (grow((void **)&g_cards, &g_capcards, g_ncards + 1, sizeof(*g_cards)) != 0)
     {
         pthread_mutex_unlock(&g_lock);
@@ -1155,12 +1114,10 @@ EXPORT LONG SCardConnect(SCARDCONTEXT hContext, const char *szReader, DWORD dwSh
     c->id = new_id_locked();
     c->ctx = hContext;
     c->reader = dup;
-    c->has_card = pr.ident.present;
     c->ident = pr.ident;
     memcpy(c->atr, pr.atr, pr.atr_len);
     c->atr_len = pr.atr_len;
     c->protocol = protocol;
-    c->share = dwShareMode;
     uintptr_t id = c->id;
     pthread_mutex_unlock(&g_lock);
 
@@ -1252,16 +1209,15 @@ EXPORT LONG SCardGetAttrib(SCARDHANDLE hCard, DWORD dwAttrId, BYTE *pbAttr, DWOR
     else
         probe_reader(root, c.reader, &pr);
     observe_reader(c.reader, &pr);
-    if (c.has_card && (!pr.exists || !ident_equal(&pr.ident, &c.ident)))
+    if (!pr.exists || !ident_equal(&pr.ident, &c.ident))
     {
         trace("SCardGetAttrib('%s', 0x%08X) -> removed card", c.reader, (unsigned)dwAttrId);
         free(c.reader);
         return SCARD_W_REMOVED_CARD;
     }
 
-    /* A direct connection without a card reads the card side live. */
-    const BYTE *atr = c.has_card ? c.atr : pr.atr;
-    size_t atr_len = c.has_card ? c.atr_len : (pr.ident.present ? pr.atr_len : 0);
+    const BYTE *atr = c.atr;
+    size_t atr_len = c.atr_len;
     atr_info ai;
     decode_atr(atr, atr_len, &ai);
     int t1 = (c.protocol == SCARD_PROTOCOL_T1);
