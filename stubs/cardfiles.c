@@ -564,6 +564,15 @@ static int write_tries(const char *dir, int tries)
     return write_text(path, text);
 }
 
+int cf_need_pin(const char *reader, const char *pin)
+{
+    if (pin == NULL)
+    {
+        return CF_E_ARG;
+    }
+    return cf_check_pin(reader, pin, NULL);
+}
+
 int cf_check_pin(const char *reader, const char *pin, int32_t *retries)
 {
     char dir[CF_PATH_MAX];

@@ -84,6 +84,10 @@ int cf_read_serial(const char *reader, char *out, size_t outsz);
  * *retries (if not NULL) gets the tries left whenever the card was reached, -1 otherwise. */
 int cf_check_pin(const char *reader, const char *pin, int32_t *retries);
 
+/* The right PIN that the calls changing the card need: CF_E_ARG for a NULL PIN, otherwise as
+ * cf_check_pin. */
+int cf_need_pin(const char *reader, const char *pin);
+
 /* <reader>/<folder>/<container> (container may be NULL for the folder itself). */
 int cf_container_path(const char *reader, const char *folder, const char *container,
                       char *out, size_t outsz);

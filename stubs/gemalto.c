@@ -29,16 +29,6 @@
 #define EXPORT __attribute__((visibility("default")))
 #define LIB "smartcardaccess"
 
-/* Verifies a PIN the writing calls need. */
-static int need_pin(const char *reader, const char *pin)
-{
-    if (pin == NULL)
-    {
-        return CF_E_ARG;
-    }
-    return cf_check_pin(reader, pin, NULL);
-}
-
 EXPORT int32_t APDUValidateSmartCardPIN(const char *reader, const char *pin, int32_t *retries,
                                         const char *log)
 {
@@ -93,7 +83,7 @@ EXPORT int32_t DeleteByContainer(const char *reader, const char *pin, const char
 
     if (rc == CF_OK)
     {
-        rc = need_pin(reader, pin);
+        rc = cf_need_pin(reader, pin);
     }
     if (rc == CF_OK)
     {
@@ -111,7 +101,7 @@ EXPORT int32_t DeleteAll(const char *reader, const char *pin, const char *log)
 
     if (rc == CF_OK)
     {
-        rc = need_pin(reader, pin);
+        rc = cf_need_pin(reader, pin);
     }
     if (rc == CF_OK)
     {
@@ -151,7 +141,7 @@ EXPORT char *CreateKeyPair(const char *reader, const char *CDN, const char *cont
     (void)certType;
     if (rc == CF_OK)
     {
-        rc = need_pin(reader, pin);
+        rc = cf_need_pin(reader, pin);
     }
     if (rc == CF_OK)
     {
@@ -178,7 +168,7 @@ EXPORT int32_t ImportCertificate(const char *reader, const char *certName, const
     (void)certType;
     if (rc == CF_OK)
     {
-        rc = need_pin(reader, pin);
+        rc = cf_need_pin(reader, pin);
     }
     if (rc == CF_OK)
     {

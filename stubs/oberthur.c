@@ -171,13 +171,21 @@ static int read_ot_version(int *major, int *minor, int *build)
     return CF_OK;
 }
 
-static int need_pin(const char *reader, const char *pin)
+/* What every call that changes the card needs first: the card, the container folder of the
+ * current enrollment mode, and the right PIN. */
+static int open_for_write(const char *reader, const char *pin, const char **folder)
 {
-    if (pin == NULL)
+    int rc = cf_card_present(reader);
+
+    if (rc == CF_OK)
     {
-        return CF_E_ARG;
+        rc = active_folder(folder);
     }
-    return cf_check_pin(reader, pin, NULL);
+    if (rc == CF_OK)
+    {
+        rc = cf_need_pin(reader, pin);
+    }
+    return rc;
 }
 
 EXPORT int32_t ValidateSmartCardPIN(const char *reader, uint32_t options, const char *pin,
@@ -379,16 +387,8 @@ EXPORT int32_t DeleteByContainer(const char *reader, const char *pin, const char
                                  const char *log)
 {
     const char *folder = NULL;
-    int rc = cf_card_present(reader);
+    int rc = open_for_write(reader, pin, &folder);
 
-    if (rc == CF_OK)
-    {
-        rc = active_folder(&folder);
-    }
-    if (rc == CF_OK)
-    {
-        rc = need_pin(reader, pin);
-    }
     if (rc == CF_OK)
     {
         rc = cf_delete_container(reader, folder, container);
@@ -401,16 +401,8 @@ EXPORT int32_t DeleteByContainer(const char *reader, const char *pin, const char
 EXPORT int32_t DeleteAll(const char *reader, const char *pin, const char *log)
 {
     const char *folder = NULL;
-    int rc = cf_card_present(reader);
+    int rc = open_for_write(reader, pin, &folder);
 
-    if (rc == CF_OK)
-    {
-        rc = active_folder(&folder);
-    }
-    if (rc == CF_OK)
-    {
-        rc = need_pin(reader, pin);
-    }
     if (rc == CF_OK)
     {
         rc = cf_delete_all(reader, folder);
@@ -450,17 +442,9 @@ EXPORT char *CreateKeyPair(const char *reader, const char *CDN, const char *cont
 {
     const char *folder = NULL;
     char *request = NULL;
-    int rc = cf_card_present(reader);
+    int rc = open_for_write(reader, pin, &folder);
 
     (void)certType;
-    if (rc == CF_OK)
-    {
-        rc = active_folder(&folder);
-    }
-    if (rc == CF_OK)
-    {
-        rc = need_pin(reader, pin);
-    }
     if (rc == CF_OK)
     {
         rc = cf_create_key_pair(reader, folder, container, CDN, keySize, &request);
@@ -481,18 +465,10 @@ EXPORT int32_t sCardImportCertificate(const char *reader, const char *certName,
                                       const char *pin, const char *log, const char *certType)
 {
     const char *folder = NULL;
-    int rc = cf_card_present(reader);
+    int rc = open_for_write(reader, pin, &folder);
 
     (void)certName;
     (void)certType;
-    if (rc == CF_OK)
-    {
-        rc = active_folder(&folder);
-    }
-    if (rc == CF_OK)
-    {
-        rc = need_pin(reader, pin);
-    }
     if (rc == CF_OK)
     {
         rc = cf_import_certificate(reader, folder, container, certData);
@@ -516,7 +492,7 @@ EXPORT int32_t OTCheckCardContentAndCacheClear(const char *reader, const char *p
 
     if (rc == CF_OK)
     {
-        rc = need_pin(reader, pin);
+        rc = cf_need_pin(reader, pin);
     }
     /* After a right PIN the (empty) cache is cleared: nothing to do, the card is on disk. */
     cf_log(log, LIB, "OTCheckCardContentAndCacheClear(%s) = %d", nz(reader), rc);
