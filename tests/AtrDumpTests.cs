@@ -121,6 +121,11 @@ namespace Tests
 
             // Category 0x00 with no TLV entries.
             HasLines(Dump(Decode("3B 04 00 00 90 00")), "        0x00 - (compact TLV data object)");
+            // Category 0x00: the TLV walk stops before the status indicator (01 90 00).
+            Assert.DoesNotContain("Tag: 0,", Dump(Decode("3B DB 96 00 80 B1 FE 45 1F 83 00 31 C0 64 C7 FC 10 00 01 90 00 74")));
+            // Extra bytes of 0x80 and above are dumped as they are.
+            HasLines(Dump(Decode("3F 96 18 80 01 80 51 00 61 10 30 9F 00 61 10 30 9E")),
+                "              " + "00 61 10 30 9E".PadRight(48) + ".a.0.");
             // TA2 with bits 0x80 clear and 0x10 set; TB3/TC3 for T=0 each on their own line;
             // access services 001 are RFU.
             HasLines(Dump(Decode("3B 83 90 11 60 00 00 80 31 02")),

@@ -77,6 +77,9 @@ namespace Tests
             Assert.Equal(6, cfg.SmartCardInfoList.Count);
             Assert.Equal(new[] { "OBERTHUR" }, cfg.SmartCardInfoList[4].Associations.Select(a => a.AssociationId));
             Assert.Equal(2, cfg.SmartCardInfoList[5].Associations.Count);
+
+            // Card details that can't be parsed fail the load, though the specialised content parses.
+            Assert.NotEqual(0, new SmartCardConfigXml().LoadConfigFile(ShippedConfig.Path, "/Nope"));
         }
     }
 

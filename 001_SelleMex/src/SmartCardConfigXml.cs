@@ -122,8 +122,7 @@ namespace SelleMex
 
         /// <summary>
         /// Only the smart card details and specialized content decide the result; missing logging
-        /// or debug sections just log a warning. Because rc is reassigned by each step, a card
-        /// details failure is overwritten when ParseSpecializedContent then succeeds.
+        /// or debug sections just log a warning. A failure of either gives FAIL.
         /// </summary>
         public int LoadConfigFile(string xmlFile, string xmlRootPath)
         {
@@ -177,8 +176,7 @@ namespace SelleMex
                 }
 
                 //Parse specialized content from derived class(es).
-                rc = ParseSpecializedContent();
-                if (rc != (int)CommonReturnCode.SUCCESS)
+                if (ParseSpecializedContent() != (int)CommonReturnCode.SUCCESS)
                 {
                     errorStr = ("Failed to parse config file for Specialized content. Can not continue.");
                     Console.WriteLine((Utilities.__FUNCTION__) + " : " + errorStr);

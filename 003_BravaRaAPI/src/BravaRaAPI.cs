@@ -257,9 +257,8 @@ namespace BravaRaAPI
                 if ((ATR.mask & SCardAtrMask.EXTRA) == SCardAtrMask.EXTRA)
                 {
                     sbuild.Append("Extra Bytes -\n");
-                    // The extra chars are re-encoded as ASCII for the hex dump. Characters outside
-                    // ASCII become '?'.
-                    sbuild.Append(TaltaRen.Utilities.DumpHexWithAscii(Encoding.ASCII.GetBytes(ATR.extra), ATR.extraSz, "              "));
+                    // Each extra char holds one ATR byte and is dumped as that byte.
+                    sbuild.Append(TaltaRen.Utilities.DumpHexWithAscii(Array.ConvertAll(ATR.extra, c => (byte)c), ATR.extraSz, "              "));
                 }
 
                 //***

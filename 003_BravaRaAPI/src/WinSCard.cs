@@ -1319,9 +1319,10 @@ namespace BravaRaAPI
                     // into TLV subFields identified
                     // by the first nibble of the historical
                     // byte as the TAG.  2nd nibble is the
-                    // length.
+                    // length. The walk stops before the
+                    // status indicator.
                     //
-                    while (histByteCnt < histBytesSz)
+                    while (histByteCnt < histBytesSz - 3)
                     {
                         // Zero bytes are skipped as padding. Example: header 0x31 is tag 3 with
                         // one value byte.
