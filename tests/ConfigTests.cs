@@ -78,6 +78,11 @@ namespace Tests
             Assert.Equal(new[] { "OBERTHUR" }, cfg.SmartCardInfoList[4].Associations.Select(a => a.AssociationId));
             Assert.Equal(2, cfg.SmartCardInfoList[5].Associations.Count);
 
+            // Entries split over two Association nodes are all kept.
+            cfg = ShippedConfig.Load("//SmartCard[ID='6']/Associations", e => e.AppendChild(e.OwnerDocument.CreateElement("Association"))
+                .AppendChild(e.SelectSingleNode("Association/AssociatedCardDllID[2]")));
+            Assert.Equal(new[] { "GEMALTO", "OBERTHUR" }, cfg.SmartCardInfoList[5].Associations.Select(a => a.AssociationId));
+
             // Card details that can't be parsed fail the load, though the specialised content parses.
             Assert.NotEqual(0, new SmartCardConfigXml().LoadConfigFile(ShippedConfig.Path, "/Nope"));
         }

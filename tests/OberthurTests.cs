@@ -12,6 +12,13 @@ using Xunit;
 
 namespace Tests
 {
+    // Reaches the protected unload and load of the Oberthur library.
+    class ReloadingOberthur : OberthurSmartCardDLLAccess
+    {
+        public ReloadingOberthur() : base(null) { }
+        public int Reload() => unloadOberthurDLL() + loadOberthurDLL();
+    }
+
     [Collection("Global")]
     public class OberthurTests
     {
@@ -83,6 +90,8 @@ namespace Tests
             Assert.Equal(new[] { "Compatibility", "Agile" }, ot.SupportedApplets.Select(a => a.AppletName));
             Assert.Equal(new[] { "Gemalto" }, gem.SupportedApplets.Select(a => a.AppletName));
             Assert.Null(Dlls.GetSmartCardDll("NONE"));
+            // The library is mapped again after an unload.
+            Assert.Equal(0, new ReloadingOberthur().Reload());
         }
 
         [Fact]
@@ -230,6 +239,10 @@ namespace Tests
                 Assert.Equal(0, card.DeleteAllContainersOnApplet(agile, pin));
                 Assert.Equal("0:", containers());
                 Assert.Equal("COMPATIBILITY", Setting("enrollment_mode"));
+
+                // A failing applet's code stays when a later applet's delete succeeds.
+                File.WriteAllText(Path.Combine(StubDevice.Reader(reader), "containers"), "");
+                Assert.Equal(1, card.DeleteAllContainersOnApplet(AppletType.ALL_FOR_CARDTYPE, pin));
             }, "enrollment_mode");
             StubDevice.RemoveReader(reader);
         }

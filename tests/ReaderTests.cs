@@ -35,11 +35,17 @@ namespace Tests
             {
                 string name = "Mon " + mon.GetType().Name, removed = null;
                 HSSCardReader added = null;
-                mon.OnAddedCardReader = r => { if (r.CardReaderName == name) added = r; };
+                int adds = 0;
+                mon.OnAddedCardReader = r => { if (r.CardReaderName == name) { added = r; adds++; } };
                 mon.OnRemovedCardReader = n => { if (n == name) removed = n; };
+                Assert.Equal(0, mon.StartCardReaderMonitor());
+                // Started again at once after a stop, one monitor runs.
+                Assert.Equal(0, mon.StopCardReaderMonitor());
                 Assert.Equal(0, mon.StartCardReaderMonitor());
                 StubDevice.AddReader(name);
                 Assert.True(StubDevice.WaitFor(() => added != null));
+                Thread.Sleep(300);
+                Assert.Equal(1, adds);
                 Assert.Equal(SCardReaderType.SCARD_READER_TYPE_USB, added.CardReaderType);
                 StubDevice.RemoveReader(name);
                 Assert.True(StubDevice.WaitFor(() => removed != null));
@@ -75,9 +81,16 @@ namespace Tests
             Assert.Equal(Atr, detected.CardAttributes.ATRString);
             StubDevice.RemoveCard(name);
             Assert.True(StubDevice.WaitFor(() => log.Count == 3));
+            // A card still inserted when the monitor stops has its worker stopped, so it can start again.
+            StubDevice.InsertCard(name, Atr);
+            Assert.True(StubDevice.WaitFor(() => log.Count == 5));
             Stop(mon);
             StubDevice.RemoveReader(name);
-            Assert.Equal(new[] { "create True", "attribs Virtual Smart Card Devices", "removed REMOVED True" }, log);
+            Assert.Equal(0, detected.StartWorkerThread());
+            detected.StopWorkerThread();
+            detected.WaitForWorkerStop();
+            Assert.Equal(new[] { "create True", "attribs Virtual Smart Card Devices", "removed REMOVED True",
+                "create True", "attribs Virtual Smart Card Devices" }, log);
         }
 
         [Fact]

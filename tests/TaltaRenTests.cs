@@ -45,6 +45,8 @@ namespace Tests
             Assert.Equal("SEQUENCE {\n\tSET {\n\t\tSEQUENCE {\n\t\t\tOBJECT IDENTIFIER 2.5.4.3 (commonName)\n\t\t\tUTF8String 'Test Leaf'\n\t\t}\n\t}\n}\n", subject);
 
             Assert.Equal("", Dump(Cert.Take(200).ToArray(), (int)Defines.ReturnCode.RETURN_CODE_ERROR_INVALID_PARAMETERS));
+            // A nested tag that fails fails the dump: an INTEGER with an indefinite length.
+            Dump(new byte[] { 0x30, 0x02, 0x02, 0x80 }, (int)Defines.ReturnCode.RETURN_CODE_ERROR);
         }
 
         [Fact]
@@ -67,6 +69,7 @@ namespace Tests
             Assert.Equal("a\u00e9", ConversionUtilities.ByteArrayToUTF8String(new byte[] { 0x61, 0xC3, 0xA9, 0x20 }, true));
             Assert.Null(ConversionUtilities.ByteArrayToUTF8String(new byte[] { 0x61, 0x62 }, 1, 2));
             Assert.Equal(new byte[] { 0x41, 0x3F }, ConversionUtilities.UTF8StringToASCIIByteArray("A\u00e9"));
+            Assert.Equal("ABC", new byte[] { 0x41, 0x42, 0x43 }.ToStringAuto());
             Assert.Equal(new[] { "A", "BC" }, ConversionUtilities.ASCIIByteArrayToArrayOfUnicodeStrings(
                 new byte[] { 0x41, 0, 0, 0, 0x42, 0, 0x43, 0, 0, 0, 0, 0 }));
 

@@ -341,7 +341,7 @@ namespace SelleMex
         /// detection details as a JSON string.</para>
         /// </summary>
         /// <param name="logFilePath">Not used by the native api.</param>
-        /// <returns>The JSON response returned by the native api.</returns>
+        /// <returns>The JSON response returned by the native api, or null when the call fails.</returns>
         protected override string onJSONOTMiddlewareDetection(string logFilePath)
         {
             // The buffer size and the in/out size must start equal, so native code knows it may
@@ -349,7 +349,11 @@ namespace SelleMex
             byte[] respBuffer = new byte[512];
             int respBufferSize = 512;
 
-            OTJSONMiddlewareDetection(respBuffer, ref respBufferSize);
+            // A failed call returns null, which the caller reports as an error.
+            if (OTJSONMiddlewareDetection(respBuffer, ref respBufferSize) != 0)
+            {
+                return null;
+            }
 
             // Decodes only the length written back by native code, not the whole 512 byte buffer.
             // For example, a reported size of 40 turns just the first 40 bytes into the JSON

@@ -231,8 +231,11 @@ namespace SelleMex
             Byte[] pJSONBuffer = new Byte[512];
             Int32 iJSONBufferSize = 512;
             // The size goes in as the buffer capacity of 512 and is read back as the length to
-            // decode. The native return value is not consulted here.
-            OTJSONMiddlewareDetection(pJSONBuffer, ref iJSONBufferSize);
+            // decode. A failed call returns null, which the caller reports as an error.
+            if (OTJSONMiddlewareDetection(pJSONBuffer, ref iJSONBufferSize) != 0)
+            {
+                return null;
+            }
 
             return Encoding.ASCII.GetString(pJSONBuffer, 0, iJSONBufferSize);
         }

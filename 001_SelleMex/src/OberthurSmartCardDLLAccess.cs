@@ -389,9 +389,12 @@ namespace SelleMex
                     if (ccReturnCode != CommonReturnCode.Ok)
                     {
                         returnCode = (int)ccReturnCode;
-                        this._hModule = IntPtr.Zero;
-                        this._libraryLoaded = false;
                     }
+
+                    // Cleared whether or not freeLibrary succeeded, so a later load maps the
+                    // library again and the finalizer never frees the same handle twice.
+                    this._hModule = IntPtr.Zero;
+                    this._libraryLoaded = false;
                 }
                 else
                 {
@@ -822,7 +825,10 @@ namespace SelleMex
                 }
 
                 // Call the cached delegate
-                this._OTJSONMiddlewareDetectionDelegate(response, ref respSz);
+                if (this._OTJSONMiddlewareDetectionDelegate(response, ref respSz) != 0)
+                {
+                    throw new Exception("OTJSONMiddlewareDetection failed.");
+                }
                 // respSz goes in as the buffer capacity (512) and is read back as the number of
                 // bytes the DLL wrote. The string is built from only that many bytes. For example,
                 // if the DLL sets respSz to 40, only response[0..39] is decoded.

@@ -380,24 +380,27 @@ namespace SelleMex
 
             try
             {
-                if (_supportedApplets != null)
+                lock (appletGuard)
                 {
-                    // Both tests must pass. Contains uses AppletDetails equality, and Find matches
-                    // on AppletID, so failing either one counts as "not present".
-                    if (!_supportedApplets.Contains(details) ||
-                        _supportedApplets.Find(i => (i.AppletID == details.AppletID)) == null)
+                    if (_supportedApplets != null)
                     {
-                        // Log an error indicating that the smartcard does not
-                        // contain the specified applet.
-                        LogManager.GetCurrentClassLogger()
-                            ?.Error(
-                                $"Applet '{details.AppletName}' with applet ID of '{details.AppletID}' does not exist in on Smart Card.");
+                        // Both tests must pass. Contains uses AppletDetails equality, and Find matches
+                        // on AppletID, so failing either one counts as "not present".
+                        if (!_supportedApplets.Contains(details) ||
+                            _supportedApplets.Find(i => (i.AppletID == details.AppletID)) == null)
+                        {
+                            // Log an error indicating that the smartcard does not
+                            // contain the specified applet.
+                            LogManager.GetCurrentClassLogger()
+                                ?.Error(
+                                    $"Applet '{details.AppletName}' with applet ID of '{details.AppletID}' does not exist in on Smart Card.");
 
-                        return false;
+                            return false;
+                        }
+
+                        // Applet exists, so return true.
+                        result = true;
                     }
-
-                    // Applet exists, so return true.
-                    result = true;
                 }
             }
             catch (Exception e)

@@ -131,13 +131,14 @@ namespace SelleMex
 
             try
             {
-                XmlReader reader = XmlReader.Create(xmlFile);
                 // XmlDoc must be set before the Parse methods run, as each returns UNINITIALIZED
-                // when it is null.
-                XmlDoc = new XmlDocument();
-                XmlDoc.Load(reader);
-                XmlDoc.PreserveWhitespace = false;
-                reader.Close();
+                // when it is null. The reader is closed even when the file fails to load.
+                using (XmlReader reader = XmlReader.Create(xmlFile))
+                {
+                    XmlDoc = new XmlDocument();
+                    XmlDoc.Load(reader);
+                    XmlDoc.PreserveWhitespace = false;
+                }
 
                 // Set before parsing so the card details error message can name the file.
                 ConfigFileName = xmlFile;
@@ -490,9 +491,8 @@ namespace SelleMex
                                 {
                                     foreach (XmlNode assoc in defs)
                                     {
-                                        // assocs is replaced on every call, so with several
-                                        // Association nodes only the last one's list is kept for
-                                        // the card.
+                                        // Each call adds to assocs, so the entries of every
+                                        // Association node are kept for the card.
                                         rc = ParseDLLAssociation(assoc, ref assocs);
                                         if (rc != (int)CommonReturnCode.SUCCESS)
                                         {
@@ -729,8 +729,7 @@ namespace SelleMex
                     return (int)CommonReturnCode.FAIL;
                 }
 
-                dllAssocs = null;
-                dllAssocs = new List<DllAssociation>();
+                dllAssocs = dllAssocs ?? new List<DllAssociation>();
 
                 XmlNodeList defNodes = assocNode.SelectNodes("AssociatedCardDllID");
                 if (defNodes == null)

@@ -32,7 +32,7 @@ namespace TaltaRen
 		public static int convertASN1ToStringDump(Byte[] rawData, uint rawDataSz, ref string outString)
 		{
 			// The outer tag's result is passed back, so a blob cut short (its outer length
-			// running past rawDataSz) gives an error. Errors inside nested tags are only logged.
+			// running past rawDataSz) or a nested tag that fails gives an error.
 			int retValue = 0;
 			int offset = 0;
 			string outDumpString = "";
@@ -185,9 +185,12 @@ namespace TaltaRen
 					{
 						prevOffset = offset;
 
-						// This call's return code is ignored. A failed child is seen only through
-						// how far it moved offset.
-						ASN1ProcessTagToString(rawData, rawDataSz, ref offset, depth + 1, ref strValue);
+						// A failed child makes this tag fail too; the walk still goes on by how
+						// far it moved offset.
+						if (ASN1ProcessTagToString(rawData, rawDataSz, ref offset, depth + 1, ref strValue) != (int)Defines.ReturnCode.RETURN_CODE_SUCCESS)
+						{
+							retValue = (int)Defines.ReturnCode.RETURN_CODE_ERROR;
+						}
 
 						bytesRead = bytesRead + (offset - prevOffset);
 					}
@@ -236,9 +239,7 @@ namespace TaltaRen
 							retValue = ASN1DecodeT61String(rawData, rawDataSz, ref offset, depth, ref strValue);
 							break;
 						case (int)ASN1Type.IA5String:
-							// This call's return code is not stored, so an IA5String failure still
-							// reports success.
-							ASN1DecodeIA5String(rawData, rawDataSz, ref offset, depth, ref strValue);
+							retValue = ASN1DecodeIA5String(rawData, rawDataSz, ref offset, depth, ref strValue);
 							break;
 						case (int)ASN1Type.UTCTime:
 							retValue = ASN1DecodeUTCTimeToString(rawData, rawDataSz, ref offset, depth, ref strValue);
@@ -369,7 +370,10 @@ namespace TaltaRen
 				while (bytesRead < tagLength)
 				{
 					prevOffset = offset;
-					ASN1ProcessTagToString(rawData, rawDataSz, ref offset, (depth + 1), ref tempString);
+					if (ASN1ProcessTagToString(rawData, rawDataSz, ref offset, (depth + 1), ref tempString) != (int)Defines.ReturnCode.RETURN_CODE_SUCCESS)
+					{
+						retValue = (int)Defines.ReturnCode.RETURN_CODE_ERROR;
+					}
 					bytesRead = bytesRead + (offset - prevOffset);
 				}
 				tempString = tempString + indentSpaces + "}\n";
@@ -834,7 +838,10 @@ namespace TaltaRen
 				while (bytesRead < tagLength)
 				{
 					prevOffset = offset;
-					ASN1ProcessTagToString(rawData, rawDataSz, ref offset, (depth + 1), ref tempString);
+					if (ASN1ProcessTagToString(rawData, rawDataSz, ref offset, (depth + 1), ref tempString) != (int)Defines.ReturnCode.RETURN_CODE_SUCCESS)
+					{
+						retValue = (int)Defines.ReturnCode.RETURN_CODE_ERROR;
+					}
 					bytesRead = bytesRead + (offset - prevOffset);
 				}
 				tempString = tempString + indentSpaces + "}\n";

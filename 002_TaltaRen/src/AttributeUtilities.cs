@@ -18,8 +18,8 @@ namespace TaltaRen
         /// <returns>PropertyInfo object</returns>
         public static System.Reflection.PropertyInfo GetPropertyInfo<T>(System.Linq.Expressions.Expression<Func<T>> propertyLambda)
         {
-            // Returns null when the lambda body is not a member access or points to a field. The
-            // failure is written to the console, not thrown.
+            // Throws when the lambda body is not a member access or points to a field, after
+            // writing the failure to the console, so callers see the real cause.
             System.Reflection.PropertyInfo returnPropertyInfo = null;
 
             try
@@ -40,6 +40,7 @@ namespace TaltaRen
             {
                 returnPropertyInfo = null;
                 Console.WriteLine("{0}: Exception occurred - {1}.", Utilities.__FUNCTION__, ex.Message);
+                throw;
             }
 
             return returnPropertyInfo;
@@ -54,8 +55,7 @@ namespace TaltaRen
         public static object[] GetCustomAttributes<T>(System.Linq.Expressions.Expression<Func<T>> propertyLambda, 
             System.Type attributeType)
         {
-            // propInfo is null if the lambda does not point to a property, and the calls below
-            // then throw NullReferenceException.
+            // GetPropertyInfo throws if the lambda does not point to a property.
             System.Reflection.PropertyInfo propInfo = AttributeUtilities.GetPropertyInfo<T>(propertyLambda);
             // A null attributeType returns all inherited custom attributes.
             if (attributeType == null)

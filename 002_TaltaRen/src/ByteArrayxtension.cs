@@ -12,9 +12,10 @@ namespace TaltaRen
 
             try
             {
-                // The bytes are copied to unmanaged memory without a terminator added.
-                // PtrToStringAuto reads until a null character, so the input should contain its
-                // own terminator in the platform's default character width.
+                // PtrToStringAuto reads until a null character, so three zero bytes follow the
+                // copy: the string then ends inside the buffer in either character width, even
+                // when the input has no terminator of its own or an odd byte count.
+                Array.Resize(ref bytes, bytes.Length + 3);
                 ptr = Marshal.AllocHGlobal(bytes.Length);
                 Marshal.Copy(bytes, 0, ptr, bytes.Length);
                 res = Marshal.PtrToStringAuto(ptr);

@@ -138,6 +138,12 @@ namespace BravaRaAPI {
             int ret = 0;
 
             try {
+                // A monitor asked to stop is waited for first, so it cannot run on beside the new
+                // one.
+                if (!_thrdRdrRunThread) {
+                    WaitForStop();
+                }
+
                 lock (_guard) {
                     // The flag has to be set before Start, or the loop would see false and exit at
                     // once. Calling this again starts a second thread and replaces the reference
@@ -209,8 +215,8 @@ namespace BravaRaAPI {
 
 
         /// <summary>
-        /// Thread body. It owns the context and card handle for its whole life and releases the
-        /// context on every exit path except a failed establish, where none was obtained.
+        /// Thread body. It owns the context and card handle for its whole life and releases them
+        /// on every exit path except a failed establish, where none was obtained.
         /// </summary>
         protected void MonitorSmartCard() {
             SCardFunctionReturnCodes ret = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
@@ -272,27 +278,30 @@ namespace BravaRaAPI {
                         LogManager.GetCurrentClassLogger()?.Error("Failed during SCardGetStatusChange - 0x" +
                                     ret.ToString("X") + " - " +
                                     WinScardErrorString(ret));
-                        // A hard status error ends the thread without disconnecting hCard and
-                        // without raising the removed event.
+                        // A hard status error ends the loop. A card still present is reported
+                        // removed here and released below.
+                        if (_activeSCard != null) {
+                            OnRemoved?.Invoke(_activeSCard, HSCardStatus.REMOVED);
+                        }
                         if (hWinSCardContext != IntPtr.Zero) {
                             SCardReleaseContext(hWinSCardContext); // release the context
                             hWinSCardContext = IntPtr.Zero;
                         }
 
-                        return;
+                        break;
                     }
 
                     if (ret == SCardFunctionReturnCodes.SCARD_E_TIMEOUT) {
                         // On a timeout the card can be dropped with the INVALID status when it
-                        // reports itself invalid. Unlike the EMPTY path, the card's worker thread
-                        // is not stopped here and hCard is kept.
+                        // reports itself invalid. Its worker thread is stopped, and hCard is kept
+                        // until the EMPTY path disconnects it.
                         if (_activeSCard != null && !_activeSCard.IsValid) {
                             // very corner case - if we get timeout and active card is not valid assume it has been removed
                             LogManager.GetCurrentClassLogger()?.Error("Detected invalid Smartcard in '" + CardReaderName +
                                         "'. Raising remove event.");
-                            if (OnRemoved != null) {
-                                OnRemoved(_activeSCard, HSCardStatus.INVALID);
-                            }
+                            OnRemoved?.Invoke(_activeSCard, HSCardStatus.INVALID);
+                            _activeSCard.StopWorkerThread();
+                            _activeSCard.WaitForWorkerStop();
                             _activeSCard = null;
                         }
                         continue;
@@ -364,8 +373,8 @@ namespace BravaRaAPI {
                                 }
 
                                 LogManager.GetCurrentClassLogger()?.Info("Smartcard Connected.");
-                                // The PCI pointer value is taken as a protocol flag: 1, 2 and 4
-                                // are logged as T0, T1 and RAW.
+                                // The PCI pointer value is taken as a protocol flag: 1, 2 and
+                                // 0x10000 are logged as T0, T1 and RAW.
                                 _activeProtocol = (SCardPrefferedProtocols)(int)dwPci;
                                 if ((int)dwPci == 1) {
                                     LogManager.GetCurrentClassLogger()?.Info("Active Protocol : SCARD_PCI_T0.");
@@ -373,7 +382,7 @@ namespace BravaRaAPI {
                                 else if ((int)dwPci == 2) {
                                     LogManager.GetCurrentClassLogger()?.Info("Active Protocol : SCARD_PCI_T1.");
                                 }
-                                else if ((int)dwPci == 4) {
+                                else if ((int)dwPci == (int)SCardPrefferedProtocols.SCARD_PROTOCOL_RAW) {
                                     LogManager.GetCurrentClassLogger()?.Info("Active Protocol : SCARD_PCI_RAW.");
                                 }
 
@@ -410,15 +419,16 @@ namespace BravaRaAPI {
                                                 LogManager.GetCurrentClassLogger()
                                                     ?.Warn("Failed to intialized Smartcard Object. Error Code " + err);
                                                 _activeSCard = null;
-                                                // On any failure hCard is zeroed without
-                                                // SCardDisconnect being called. Zeroing it means the
-                                                // next insert event can connect again.
+                                                // On any failure the card is disconnected and hCard
+                                                // zeroed, so the next insert event can connect again.
+                                                SCardDisconnect(hCard, SCardDisposition.SCARD_LEAVE_CARD);
                                                 hCard = IntPtr.Zero;
                                             }
                                         }
                                         else {
                                             LogManager.GetCurrentClassLogger()?.Error("Error occurred whilst processing Smartcard. Try again.");
                                             _activeSCard = null;
+                                            SCardDisconnect(hCard, SCardDisposition.SCARD_LEAVE_CARD);
                                             hCard = IntPtr.Zero;
                                         }
                                     }
@@ -427,6 +437,7 @@ namespace BravaRaAPI {
                                             ?.Warn("Exception occurred during Smartcard creation and initialization - " +
                                              e);
                                         _activeSCard = null;
+                                        SCardDisconnect(hCard, SCardDisposition.SCARD_LEAVE_CARD);
                                         hCard = IntPtr.Zero;
                                     }
                                 }
@@ -447,6 +458,17 @@ namespace BravaRaAPI {
                 LogManager.GetCurrentClassLogger()?.Error("Exception occurred when executing Smartcard Reader Monitor Thread - " + e.Message);
             }
 
+
+            // A card still present when the loop ends has its worker stopped and its handle
+            // released.
+            if (_activeSCard != null) {
+                _activeSCard.StopWorkerThread();
+                _activeSCard.WaitForWorkerStop();
+                _activeSCard = null;
+            }
+            if (hCard != IntPtr.Zero) {
+                SCardDisconnect(hCard, SCardDisposition.SCARD_LEAVE_CARD);
+            }
 
             // make sure smart card is closed
             if (hWinSCardContext != IntPtr.Zero) {

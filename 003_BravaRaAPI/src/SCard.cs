@@ -135,7 +135,8 @@ namespace BravaRaAPI
             {
                 lock (rwCounterGuard)
                 {
-                    RwAccessCounter--;
+                    // Kept at 0 when a NoCard, Invalid or Error event has reset it meanwhile.
+                    RwAccessCounter = Math.Max(RwAccessCounter - 1, 0);
 
                     if (RwAccessCounter == 0)
                     {
@@ -260,6 +261,13 @@ namespace BravaRaAPI
         {
             try
             {
+                // A worker asked to stop is waited for first, so it cannot run on beside the new
+                // one.
+                if (!WorkerRunning)
+                {
+                    WaitForWorkerStop();
+                }
+
                 lock (Guard)
                 {
                     if (_isValid)
@@ -539,7 +547,7 @@ namespace BravaRaAPI
                         // The all-applets message is chosen only for CardSeries 8. Matching itself
                         // does not depend on the series.
                         if ((appletID & AppletType.ALL_FOR_CARDTYPE) == AppletType.ALL_FOR_CARDTYPE &&
-                            SmartCardInfo.CardSeries == 8)
+                            SmartCardInfo?.CardSeries == 8)
                         {
                             RaiseOnReadWriteInfoEvent(CardReadWriteState.ActiveWrite,
                                 "Deleting All Key Containers from all Applets on Smartcard");
@@ -567,8 +575,8 @@ namespace BravaRaAPI
                                  ((supportedApplet.Key.AppletID & appletID) == appletID)))
                             {
                                 appletFound = true;
-                                returnCode = OnDeleteAllContainersOnApplet(supportedApplet.Key, pinCode);
-                                if (returnCode == 0)
+                                // A failure stays in returnCode when a later applet succeeds.
+                                if (OnDeleteAllContainersOnApplet(supportedApplet.Key, pinCode) == 0)
                                 {
                                     var log = LogManager.GetCurrentClassLogger();
                                     log?.Info($"Successfully deleted all key containers from applet '{supportedApplet.Key.AppletName}'.");

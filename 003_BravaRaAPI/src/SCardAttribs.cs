@@ -180,8 +180,7 @@ namespace BravaRaAPI
 
 		/// <summary>
 		/// Clears the cached ATR, reads the raw bytes, then builds the hex text and decoded form.
-		/// On failure RawCardATR and DecodedCardATR stay null, while ATRString keeps its previous
-		/// value.
+		/// On failure RawCardATR, DecodedCardATR and ATRString stay null.
 		/// </summary>
 		public SCardFunctionReturnCodes UpdateAtrInfo(IntPtr hCardContext)
 		{
@@ -196,6 +195,7 @@ namespace BravaRaAPI
 					_rawCardATR = null;
 					_rawCardATRSz = 0;
 					_decodedCardATR = null;
+					_ATRString = null;
 
 					nRet = GetAttribArray(hCardContext, SCardAtrributes.SCARD_ATTR_ATR_STRING, out _rawCardATR, out _rawCardATRSz);
 					if (nRet != SCardFunctionReturnCodes.SCARD_S_SUCCESS)

@@ -84,6 +84,13 @@ namespace BravaRaAPI
 
             try
             {
+                // A monitor asked to stop is waited for first, so it cannot run on beside the new
+                // one.
+                if (!_thrdRdrRunThread)
+                {
+                    WaitForStop();
+                }
+
                 // Taking the lock here waits for any pass that is in progress, so two monitor
                 // threads cannot be started at once.
                 lock (_guard)
@@ -226,6 +233,8 @@ namespace BravaRaAPI
                             LogManager.GetCurrentClassLogger()?
                                 .Error(String.Format("Failed during SCardListReaders - 0x{0:X} - {1}", result,
                                     WinScardErrorString(result)));
+                            SCardReleaseContext(hContext);
+                            hContext = IntPtr.Zero;
                             _thrdRdrRunThread = false;
                             continue;
                         }
