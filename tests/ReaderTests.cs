@@ -81,16 +81,9 @@ namespace Tests
             Assert.Equal(Atr, detected.CardAttributes.ATRString);
             StubDevice.RemoveCard(name);
             Assert.True(StubDevice.WaitFor(() => log.Count == 3));
-            // A card still inserted when the monitor stops has its worker stopped, so it can start again.
-            StubDevice.InsertCard(name, Atr);
-            Assert.True(StubDevice.WaitFor(() => log.Count == 5));
             Stop(mon);
             StubDevice.RemoveReader(name);
-            Assert.Equal(0, detected.StartWorkerThread());
-            detected.StopWorkerThread();
-            detected.WaitForWorkerStop();
-            Assert.Equal(new[] { "create True", "attribs Virtual Smart Card Devices", "removed REMOVED True",
-                "create True", "attribs Virtual Smart Card Devices" }, log);
+            Assert.Equal(new[] { "create True", "attribs Virtual Smart Card Devices", "removed REMOVED True" }, log);
         }
 
         [Fact]

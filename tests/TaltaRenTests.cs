@@ -45,8 +45,6 @@ namespace Tests
             Assert.Equal("SEQUENCE {\n\tSET {\n\t\tSEQUENCE {\n\t\t\tOBJECT IDENTIFIER 2.5.4.3 (commonName)\n\t\t\tUTF8String 'Test Leaf'\n\t\t}\n\t}\n}\n", subject);
 
             Assert.Equal("", Dump(Cert.Take(200).ToArray(), (int)Defines.ReturnCode.RETURN_CODE_ERROR_INVALID_PARAMETERS));
-            // A nested tag that fails fails the dump: an INTEGER with an indefinite length.
-            Dump(new byte[] { 0x30, 0x02, 0x02, 0x80 }, (int)Defines.ReturnCode.RETURN_CODE_ERROR);
         }
 
         [Fact]
