@@ -38,7 +38,6 @@ namespace TaltaRen
             }
             catch (Exception ex)
             {
-                returnPropertyInfo = null;
                 Console.WriteLine("{0}: Exception occurred - {1}.", Utilities.__FUNCTION__, ex.Message);
                 throw;
             }
